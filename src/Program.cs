@@ -92,7 +92,7 @@ namespace 全民k歌作品批量下载工具
         private ArrayList songList;
 
         static public string[] CGI =
-            new string[]{"http://cgi.kg.qq.com/fcgi-bin/kg_ugc_get_homepage?jsonpCallback=callback_0&inCharset=GB2312&outCharset=utf-8&g_tk=5381&g_tk_openkey=5381&type=get_uinfo&start=",
+            new string[]{System.Configuration.ConfigurationManager.AppSettings["cgi"] + "/fcgi-bin/kg_ugc_get_homepage?jsonpCallback=callback_0&inCharset=GB2312&outCharset=utf-8&g_tk=5381&g_tk_openkey=5381&type=get_uinfo&start=",
             "&num=8&touin=&share_uid="};
 
         public string Uid { get => uid; set => uid = value; }
@@ -312,7 +312,7 @@ namespace 全民k歌作品批量下载工具
 {
     public class Song
     {
-        private const string url = @"https://node.kg.qq.com/play?s=";
+        private static readonly string url = System.Configuration.ConfigurationManager.AppSettings["node"] + "/play?s=";
         private string shareid;
         private string title;
         private string singerName;

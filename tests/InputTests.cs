@@ -49,5 +49,14 @@ namespace Tests
             Assert.Contains("您未添加任何歌手", output);
             Assert.EndsWith("按任意键退出", output.TrimEnd());
         }
+
+        [Fact]
+        public void ServiceWithoutOkStopsTheRun()
+        {
+            // The child's Downloader.exe.config names the real hosts, which don't answer here.
+            string output = Run(ListFile("8a9c0e4f2b1d\n"));
+            Assert.Contains("uid:8a9c0e4f2b1d\n请检查网络连接以及输入的uid是否正确", output);
+            Assert.DoesNotContain("本次运行", output);
+        }
     }
 }
