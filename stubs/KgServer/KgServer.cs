@@ -1,6 +1,7 @@
 // A stand-in for the singing service: its homepage CGI, play pages and media files, answered
 // from a data folder (songs.txt and media/). Usage: KgServer.exe PORT DATA_FOLDER
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -12,10 +13,13 @@ namespace KgServer
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly string data;
+        // uid, nickname, shareid, title, file; a singer with no works has only the first two.
+        private readonly List<string[]> works;
 
         public Server(int port, string data)
         {
             this.data = data;
+            works = File.ReadAllLines(Path.Combine(data, "songs.txt"), Encoding.UTF8).Select(line => line.Split('\t')).ToList();
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
             listener.Start();
         }
@@ -38,8 +42,6 @@ namespace KgServer
             var query = context.Request.QueryString;
             string path = context.Request.Url.AbsolutePath, body = null, file;
             byte[] bytes = null;
-            // uid, nickname, shareid, title, file; a singer with no works has only the first two.
-            var works = File.ReadAllLines(Path.Combine(data, "songs.txt"), Encoding.UTF8).Select(line => line.Split('\t')).ToList();
             if (path == "/fcgi-bin/kg_ugc_get_homepage")
             {
                 var singer = works.Where(w => w[0] == query["share_uid"]).ToList();
