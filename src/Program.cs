@@ -215,14 +215,16 @@ namespace 全民k歌作品批量下载工具
                 //避免下一步请求操作中可能出现的期待继续消息错误
                 System.Net.ServicePointManager.Expect100Continue = false;
 
-                System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)httpWeb.GetResponse();
-                // 以字符流的方式读取HTTP响应 
-                System.IO.Stream streamReceive = response.GetResponseStream();
-                System.Text.Encoding encoding = System.Text.Encoding.GetEncoding("utf-8");
-                System.IO.StreamReader streamReader = new System.IO.StreamReader(streamReceive, encoding);
-                str = streamReader.ReadToEnd();
-                streamReader.Close();
-                streamReceive.Close();
+                using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)httpWeb.GetResponse())
+                {
+                    // 以字符流的方式读取HTTP响应 
+                    System.IO.Stream streamReceive = response.GetResponseStream();
+                    System.Text.Encoding encoding = System.Text.Encoding.GetEncoding("utf-8");
+                    System.IO.StreamReader streamReader = new System.IO.StreamReader(streamReceive, encoding);
+                    str = streamReader.ReadToEnd();
+                    streamReader.Close();
+                    streamReceive.Close();
+                }
             }
             catch (Exception e)
             {
@@ -362,6 +364,11 @@ namespace 全民k歌作品批量下载工具
                 {
                     url = Singer.GetMiddleText(Src, "playurl\":\"", "&fromtag");
                 }
+                if (url == null || !url.Contains("http"))
+                {
+                    Console.WriteLine("下载失败,下载地址有误:{0}", url);
+                    return;
+                }
                 string name = random.Next().ToString();
                 // When the file already exists, random digits are appended to the singerName field
                 // itself, so later songs by this singer keep the changed prefix.
@@ -380,12 +387,6 @@ namespace 全民k歌作品批量下载工具
                     {
                         Down(string.Format(@"{0}\{1}-{2}.m4a", p, name, random.Next()), url);
                     }
-                }
-                // This check runs only after all download attempts, so a bad url is reported after
-                // Down has been tried with it.
-                if (!url.Contains("http"))
-                {
-                    Console.WriteLine("下载失败,下载地址有误:{0}", url);
                 }
             }
             catch (Exception e)
